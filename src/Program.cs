@@ -33,7 +33,8 @@ namespace DallaNo
             Environment.SpecialFolder.ApplicationData;
         private const string DeploymentSubdir =
             @"SyveNianologies\MSOffice\FireRecord\Updater\";
-        private const string URL = "https://raw.githubusercontent.com/";
+        private static readonly string URL =
+            Environment.GetEnvironmentVariable("DEPLOYMENT_URL") ?? "https://raw.githubusercontent.com/";
         private const string VERSION = "latest-ver";
         private const string PACKAGE = "current";
         private const string DEFINITION = "package.xml";
