@@ -163,7 +163,7 @@ namespace DallaNo
                             break;
                     }
                 }
-                var runpath = null as string;
+                string runpath = null;
                 var totalfiles = 0;
                 foreach (var file in files)
                 {
