@@ -253,8 +253,7 @@ namespace DallaNo
             Application.SetCompatibleTextRenderingDefault(false);
             Program.Install(
                 Path.Combine(
-                    Environment.GetFolderPath(
-                        Environment.SpecialFolder.ApplicationData),
+                    Environment.GetFolderPath(RootFolder),
                     DeploymentSubdir),
                 forceclean: false).Wait();
         }
